@@ -1,0 +1,4 @@
+namespace StoreOrganizer
+{
+    internal enum PilotState { Original, InBox, Delivered, WaitingForLabel, Unexpected }
+}
