@@ -61,6 +61,10 @@ namespace StoreOrganizer {
       KeyCode.KeypadEnter, KeyCode.Backspace, KeyCode.Delete, KeyCode.UpArrow, KeyCode.DownArrow,
       KeyCode.Escape, KeyCode.Tab
     };
+    /// <summary>
+    /// A shortcut is usable when its main key is set and none of its keys is reserved.
+    /// </summary>
+    static bool UsableShortcut(KeyboardShortcut value) { return value.MainKey != KeyCode.None && !value.Modifiers.Concat(new[] { value.MainKey }).Any(key => Array.IndexOf(Reserved, key) >= 0); }
     ConfigEntry<KeyboardShortcut> shortcut;
     ConfigEntry<bool> labels;
     ConfigEntry<string> language;
@@ -1147,7 +1151,7 @@ namespace StoreOrganizer {
         var status = move.MapRequest ? InterfaceLanguage.T(" · pedido do mapa", " · map request") : move.Purpose == MovePurpose.SwapBuffer ? InterfaceLanguage.T(" · apoio temporário", " · temporary holding") : move.Purpose == MovePurpose.SwapReturn ? InterfaceLanguage.T(" · devolver à posição liberada", " · return to cleared slot") : move.Purpose == MovePurpose.Depot ? InterfaceLanguage.T(" · guardar excedente em caixa do depósito", " · store overflow in a box") : "";
         GUILayout.Label($"{i + 1}{status}. {move.Quantity} × {move.Product.Name} #{move.Product.Id}\n{move.From.Fixture} [{move.From.Index + 1}] → {move.To.Fixture} [{move.To.Index + 1}]");
         if (!pilotRunning && !pilotLocked) {
-          string actionLabel = move.Purpose == MovePurpose.Direct
+          string actionLabel = move.Purpose == MovePurpose.Standard
             ? InterfaceLanguage.T("Selecionar movimento", "Select move")
             : InterfaceLanguage.T("Selecionar troca completa", "Select full swap");
           bool selectedMove = GUILayout.Toggle(i == transferChoice, actionLabel, GUI.skin.button);
@@ -1183,8 +1187,8 @@ namespace StoreOrganizer {
         GUILayout.Label(InterfaceLanguage.T("Este movimento depende de outras etapas da prévia. Execute o lote ou faça as etapas anteriores e gere uma nova prévia.", "This move depends on other steps. Run the batch or complete the earlier steps and generate a new preview."));
         return;
       }
-      if (move.Purpose != MovePurpose.Direct) GUILayout.Label(InterfaceLanguage.T("A troca inclui o apoio, a devolução e o depósito previstos.", "The swap includes the planned holding, return and storage steps."));
-      string actionButton = move.Purpose == MovePurpose.Direct
+      if (move.Purpose != MovePurpose.Standard) GUILayout.Label(InterfaceLanguage.T("A troca inclui o apoio, a devolução e o depósito previstos.", "The swap includes the planned holding, return and storage steps."));
+      string actionButton = move.Purpose == MovePurpose.Standard
         ? InterfaceLanguage.T($"Confirmar transferência de {move.Quantity} un.", $"Confirm transfer of {move.Quantity} units")
         : InterfaceLanguage.T($"Confirmar troca completa · {moves.Count} movimentos", $"Confirm full swap · {moves.Count} moves");
       bool previous = GUI.enabled;

@@ -87,7 +87,7 @@ namespace StoreOrganizer
             if (categories.Length == 0) { GUILayout.Label(InterfaceLanguage.T("Nenhuma categoria no mapa", "No categories on the map")); return; }
             // One to three columns of about 155 px. Example: width 472 gives 3 columns, each (472
             // - 24) / 3 ≈ 149 px.
-            var columns = Mathf.Clamp((int)(width / 155f), 1, 3), cellWidth = (width - 8 * columns) / columns;
+            var columns = Mathf.Clamp((int)(width / 155f), 1, 3); var cellWidth = (width - 8 * columns) / columns;
             for (var index = 0; index < categories.Length; index += columns)
             {
                 GUILayout.BeginHorizontal();
@@ -330,7 +330,7 @@ namespace StoreOrganizer
             var second = project(new Vector2(rect.xMax, rect.yMin));
             return Rect.MinMaxRect(first.x, first.y, second.x, second.y);
         }
-        private static Vector2 Rotate(Vector2 point, float degrees) { var radians = degrees * Mathf.Deg2Rad, sin = Mathf.Sin(radians), cos = Mathf.Cos(radians); return new Vector2(point.x * cos - point.y * sin, point.x * sin + point.y * cos); }
+        private static Vector2 Rotate(Vector2 point, float degrees) { float radians = degrees * Mathf.Deg2Rad, sin = Mathf.Sin(radians), cos = Mathf.Cos(radians); return new Vector2(point.x * cos - point.y * sin, point.x * sin + point.y * cos); }
         private static void DrawGrid(Vector2 size, Vector2 origin, float scale)
         {
             // Grid spacing is a whole number of world units and at least 18 px. Example: scale 5
