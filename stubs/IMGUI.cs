@@ -29,7 +29,7 @@ namespace UnityEngine
         public string commandName;
         /// <summary>
         /// The control's text (click), control name (type) or preceding label (slide), and which
-        /// of several controls sharing it (1 for the first).
+        /// of the controls it names (1 for the first).
         /// </summary>
         public string target;
         public int occurrence = 1;
@@ -138,12 +138,14 @@ namespace UnityEngine
         static string At(Rect rect) => string.Format(CultureInfo.InvariantCulture, "({0:0}, {1:0})", rect.x, rect.y);
 
         /// <summary>
-        /// True when the pending click names this control; a disabled match only marks the event.
+        /// True when the pending click names this control (a name ending in * names the controls
+        /// whose text starts with the rest); a disabled match only marks the event.
         /// </summary>
         internal static bool Clicked(string text)
         {
             var input = Event.current;
-            if (input == null || input.type != EventType.ExecuteCommand || input.commandName != "click" || input.target != text || ++input.seen != input.occurrence) return false;
+            if (input == null || input.type != EventType.ExecuteCommand || input.commandName != "click") return false;
+            if (!(input.target.EndsWith("*") ? text.StartsWith(input.target.TrimEnd('*'), StringComparison.Ordinal) : input.target == text) || ++input.seen != input.occurrence) return false;
             if (!enabled) { input.refused = true; return false; }
             input.Use();
             return true;
