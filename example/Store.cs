@@ -158,13 +158,13 @@ namespace StoreOrganizer.Example
         }
 
         /// <summary>
-        /// Keeps exactly count customers in the store.
+        /// Keeps exactly count customers active in the store; the others wait inactive.
         /// </summary>
         public static void SetCustomers(int count)
         {
             var parent = NPC_Manager.Instance.customersnpcParentOBJ.transform;
-            while (parent.childCount > count) Object.Destroy(parent.GetChild(parent.childCount - 1).gameObject);
             while (parent.childCount < count) Make("Customer", parent);
+            for (int index = 0; index < parent.childCount; index++) parent.GetChild(index).gameObject.SetActive(index < count);
         }
 
         static Data_Container AddFixture(FixtureEntry entry, Transform parent)

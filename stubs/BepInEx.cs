@@ -16,10 +16,9 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class BepInPlugin : Attribute
     {
-        public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; this.Version = Version; }
+        public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; }
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     public static class Paths
@@ -93,8 +92,7 @@ namespace BepInEx.Configuration
 
     public sealed class ConfigDescription
     {
-        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null) { Description = description; AcceptableValues = acceptableValues; }
-        public string Description { get; }
+        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null) { AcceptableValues = acceptableValues; }
         public AcceptableValueBase AcceptableValues { get; }
     }
 

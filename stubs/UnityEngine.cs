@@ -44,7 +44,6 @@ namespace UnityEngine
     public sealed class GameObject : Object
     {
         internal readonly List<Component> components = new List<Component>();
-        bool active = true;
         public GameObject(string name = "GameObject")
         {
             this.name = name;
@@ -53,9 +52,9 @@ namespace UnityEngine
             Engine.objects.Add(this);
         }
         public Transform transform { get; }
-        public bool activeSelf => active;
-        public bool activeInHierarchy => active && (!transform.parent || transform.parent.gameObject.activeInHierarchy);
+        bool active = true;
         public void SetActive(bool value) { active = value; }
+        public bool activeInHierarchy => active && (!transform.parent || transform.parent.gameObject.activeInHierarchy);
         public T AddComponent<T>() where T : Component, new()
         {
             var component = new T { gameObject = this };
@@ -226,7 +225,7 @@ namespace UnityEngine
 
     public class Collider : Component { public bool isTrigger; }
     public sealed class BoxCollider : Collider { public Vector3 center; public Vector3 size = Vector3.one; }
-    public struct RaycastHit { public Collider collider; public float distance; public Vector3 point; }
+    public struct RaycastHit { public Collider collider; }
 
     public static class Physics
     {
@@ -257,7 +256,7 @@ namespace UnityEngine
                 float distance = near * length;
                 if (!inside || distance > maxDistance || distance >= best) continue;
                 best = distance;
-                hit = new RaycastHit { collider = box, distance = distance, point = origin + direction * near };
+                hit = new RaycastHit { collider = box };
             }
             return hit.collider;
         }
@@ -289,10 +288,6 @@ namespace UnityEngine
         internal static readonly List<Coroutine> coroutines = new List<Coroutine>();
         static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
         static readonly List<Event> queued = new List<Event>();
-        /// <summary>
-        /// Exceptions thrown by behaviours; as in Unity they are logged and the frame goes on.
-        /// </summary>
-        public static readonly List<Exception> Errors = new List<Exception>();
 
         public static void Queue(Event input) { queued.Add(input); }
         public static void Press(params KeyCode[] keys) { Input.pressed.UnionWith(keys); }
@@ -317,7 +312,7 @@ namespace UnityEngine
         public static void Reset()
         {
             foreach (var item in objects.ToArray()) Object.Destroy(item);
-            coroutines.Clear(); queued.Clear(); Errors.Clear(); Input.pressed.Clear();
+            coroutines.Clear(); queued.Clear(); Input.pressed.Clear();
             Time.realtimeSinceStartup = 0;
             Cursor.lockState = CursorLockMode.None; Cursor.visible = true;
             GUIUtility.keyboardControl = 0;
@@ -349,11 +344,10 @@ namespace UnityEngine
             catch (TargetInvocationException error) { Report(error.InnerException); }
         }
 
-        internal static void Report(Exception error)
-        {
-            Errors.Add(error);
-            Console.WriteLine("[Error  : Unity] " + error);
-        }
+        /// <summary>
+        /// As in Unity, an exception in a behaviour is logged and the frame goes on.
+        /// </summary>
+        internal static void Report(Exception error) { Console.WriteLine("[Error  : Unity] " + error); }
 
         /// <summary>
         /// A yielded IEnumerator runs to its end before the one that yielded it goes on; any other
