@@ -143,9 +143,8 @@ namespace UnityEngine
         /// </summary>
         internal static bool Clicked(string text)
         {
-            var input = Event.current;
-            if (input == null || input.type != EventType.ExecuteCommand || input.commandName != "click") return false;
-            if (!(input.target.EndsWith("*") ? text.StartsWith(input.target.TrimEnd('*'), StringComparison.Ordinal) : input.target == text) || ++input.seen != input.occurrence) return false;
+            var input = Pending("click");
+            if (input == null || !(input.target.EndsWith("*") ? text.StartsWith(input.target.TrimEnd('*'), StringComparison.Ordinal) : input.target == text) || ++input.seen != input.occurrence) return false;
             if (!enabled) { input.refused = true; return false; }
             input.Use();
             return true;
@@ -153,14 +152,23 @@ namespace UnityEngine
 
         internal static string Off => enabled ? "" : " (disabled)";
 
+        /// <summary>
+        /// The current event when it is a pending input of this command, else null.
+        /// </summary>
+        static Event Pending(string command)
+        {
+            var input = Event.current;
+            return input != null && input.type == EventType.ExecuteCommand && input.commandName == command ? input : null;
+        }
+
         internal static void Labelled(string text) { lastLabel = text ?? ""; }
 
         internal static string Typed(string value, int maxLength)
         {
             string name = nextControlName ?? "";
             nextControlName = null;
-            var input = Event.current;
-            if (input != null && input.type == EventType.ExecuteCommand && input.commandName == "type" && input.target == name)
+            var input = Pending("type");
+            if (input != null && input.target == name)
             {
                 if (!enabled) input.refused = true;
                 else
@@ -176,8 +184,8 @@ namespace UnityEngine
 
         internal static float Slid(float value, float left, float right)
         {
-            var input = Event.current;
-            if (input != null && input.type == EventType.ExecuteCommand && input.commandName == "slide" && lastLabel.StartsWith(input.target, StringComparison.Ordinal))
+            var input = Pending("slide");
+            if (input != null && lastLabel.StartsWith(input.target, StringComparison.Ordinal))
             {
                 if (!enabled) input.refused = true;
                 else { value = Mathf.Clamp(input.value, Math.Min(left, right), Math.Max(left, right)); input.Use(); }
