@@ -76,7 +76,7 @@ namespace StoreOrganizer.Example
                         break;
                     case "move":
                         var place = rest.Split(' ').Select(Number).ToArray();
-                        var moved = Containers(NPC_Manager.Instance.shelvesOBJ).First(container => container.netId == (uint)place[0]).transform;
+                        var moved = Shelf((uint)place[0]).transform;
                         moved.position = new Vector3(place[1], moved.position.y, place[2]);
                         if (place.Length > 3) moved.localEulerAngles = new Vector3(0, place[3], 0);
                         break;
@@ -104,8 +104,14 @@ namespace StoreOrganizer.Example
             return input.refused ? $"«{input.target}» is disabled" : $"nothing on screen took «{input.target ?? input.rawType.ToString()}»";
         }
 
-        static Data_Container[] Containers(GameObject root) =>
-            root.transform.Cast<Transform>().Select(child => child.GetComponent<Data_Container>()).Where(container => container).ToArray();
+        /// <summary>
+        /// The sales fixtures, then the storage shelves.
+        /// </summary>
+        public static Data_Container[] Shelves() =>
+            new[] { NPC_Manager.Instance.shelvesOBJ, NPC_Manager.Instance.storageOBJ }.SelectMany(root => root.transform.Cast<Transform>())
+                .Select(child => child.GetComponent<Data_Container>()).Where(container => container).ToArray();
+
+        public static Data_Container Shelf(uint netId) => Shelves().First(shelf => shelf.netId == netId);
 
         /// <summary>
         /// Every slot array, the player's box, the employees' work and the files in the config folder.
@@ -114,7 +120,7 @@ namespace StoreOrganizer.Example
         {
             var text = new StringBuilder();
             var npc = NPC_Manager.Instance;
-            foreach (var container in Containers(npc.shelvesOBJ).Concat(Containers(npc.storageOBJ)))
+            foreach (var container in Shelves())
                 text.AppendLine($"{(container.containerClass == 69 ? "storage" : "fixture")} {container.netId} · " + string.Join(" ", Enumerable.Range(0, container.productInfoArray.Length / 2).Select(slot => $"{container.productInfoArray[slot * 2]}:{container.productInfoArray[slot * 2 + 1]}")));
             var box = StarterAssets.FirstPersonController.Instance.GetComponent<PlayerNetwork>();
             text.AppendLine(box.extraParameter2 == 0 ? "box · empty" : $"box · {box.extraParameter2} × #{box.extraParameter1}");

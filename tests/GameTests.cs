@@ -52,9 +52,7 @@ namespace StoreOrganizer.Tests
             return result;
         }
 
-        static int[] Slots(uint netId) =>
-            NPC_Manager.Instance.shelvesOBJ.transform.Cast<Transform>().Concat(NPC_Manager.Instance.storageOBJ.transform.Cast<Transform>())
-                .Select(child => child.GetComponent<Data_Container>()).First(shelf => shelf.netId == netId).productInfoArray;
+        static int[] Slots(uint netId) => Host.Shelf(netId).productInfoArray;
 
         [Fact]
         public void TripDeliversOverflowIntoAStorageBoxAndClearsTheEmptiedLabel()
@@ -71,7 +69,7 @@ namespace StoreOrganizer.Tests
         public void InterruptedTripPutsTheUnitsBackAndAnInconclusiveOneLocksFurtherRuns()
         {
             Support.Start();
-            Refusing(GameReader.Read().Fixtures.First(fixture => fixture.Id == 102).Container, () =>
+            Refusing(Host.Shelf(102), () =>
                 Assert.Equal(("Viagem interrompida. O que restava na caixa foi preservado na origem.", false, 0, false), Trip(101, 2, 102, 2, 3, 4)));
             Assert.Equal(new[] { 0, 8, 1, 5, 3, 4, -1, 0 }, Slots(101));
             var host = Support.Open(work: Support.Seeded());
