@@ -943,7 +943,7 @@ namespace StoreOrganizer {
             reviewLinks = false; return;
           }
         }
-        foreach (var pair in pairs) attached.Add(pair.fixture.Id, pair.note);
+        foreach (var pair in pairs) { attached.Add(pair.fixture.Id, pair.note); if (reattach == pair.note) reattach = null; }
         reviewLinks = false;
         Changed();
         message = InterfaceLanguage.T($"{pairs.Length} vínculos confirmados.", $"{pairs.Length} links confirmed.");
