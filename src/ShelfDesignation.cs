@@ -7,7 +7,6 @@ using HarmonyLib;
 using Mirror;
 using StarterAssets;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace StoreOrganizer
 {
@@ -48,9 +47,9 @@ namespace StoreOrganizer
         // The same owner/shelf/array predicate is used while waiting and for the final confirmation.
         private static bool StillValid(ref SlotWatch watch)
         {
-            return GameReader.InStore && (Object)GameData.Instance == (Object)watch.game && (Object)NPC_Manager.Instance == (Object)watch.npc &&
-                NetworkServer.active && NetworkServer.connections.Count == 1 && (bool)(Object)watch.shelf && watch.shelf.isServer &&
-                watch.shelf.netId == watch.target.Id && (bool)(Object)watch.npc.shelvesOBJ && (Object)watch.shelf.transform.parent == (Object)watch.npc.shelvesOBJ.transform &&
+            return GameReader.InStore && GameData.Instance == watch.game && NPC_Manager.Instance == watch.npc &&
+                NetworkServer.active && NetworkServer.connections.Count == 1 && watch.shelf && watch.shelf.isServer &&
+                watch.shelf.netId == watch.target.Id && watch.npc.shelvesOBJ && watch.shelf.transform.parent == watch.npc.shelvesOBJ.transform &&
                 watch.shelf.productInfoArray != null && watch.offset >= 0 && watch.offset + 1 < watch.shelf.productInfoArray.Length;
         }
 
@@ -92,7 +91,7 @@ namespace StoreOrganizer
             // The product must still be available and must not be shown with stock on any fixture,
             // so the same product is never exposed twice.
             if (!inventory.Products.TryGetValue(productId, out Product product) || !product.Available ||
-                ShelfDesignation.HasExposedProduct(inventory, productId))
+                HasExposedProduct(inventory, productId))
             {
                 result(false, InterfaceLanguage.T("O catálogo ou a exposição mudou. Atualize a lista e selecione o produto novamente.", "The catalog or display changed. Refresh the list and select the product again."));
                 yield break;
@@ -140,11 +139,11 @@ namespace StoreOrganizer
                 // Time.timeScale does not affect this two-second limit. The wait ends early if the
                 // watch fails, the slot changes, or the fence is no longer held.
                 float deadline = Time.realtimeSinceStartup + 2f;
-                while (ShelfDesignation.StillValid(ref watch) && shelf.productInfoArray[watch.offset + 1] == 0 && shelf.productInfoArray[watch.offset] != productId &&
+                while (StillValid(ref watch) && shelf.productInfoArray[watch.offset + 1] == 0 && shelf.productInfoArray[watch.offset] != productId &&
                        Time.realtimeSinceStartup < deadline && (!fence || EmployeeFence.IsHeld(npc)))
                     yield return null;
                 // A slot that was filled or left unchanged during the wait counts as unconfirmed.
-                bool applied = ShelfDesignation.StillValid(ref watch) && shelf.productInfoArray[watch.offset] == productId && shelf.productInfoArray[watch.offset + 1] == 0;
+                bool applied = StillValid(ref watch) && shelf.productInfoArray[watch.offset] == productId && shelf.productInfoArray[watch.offset + 1] == 0;
                 result(applied, applied
                     ? InterfaceLanguage.T("Produto atribuído à posição vazia. O repositor pode abastecê-la quando houver estoque.", "Product assigned to the empty slot. Restockers can fill it when stock is available.")
                     : InterfaceLanguage.T("O jogo não confirmou a atribuição da posição. Atualize o inventário para conferir.", "The game did not confirm the slot assignment. Refresh the inventory to check."));
