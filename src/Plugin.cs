@@ -107,8 +107,8 @@ namespace StoreOrganizer {
     Texture2D tabNormal, tabSelected;
 
     void Awake() {
-      language = Config.Bind("Interface", "Language", "pt-BR", new ConfigDescription("StoreOrganizer interface language", new AcceptableValueList<string>("pt-BR", "en")));
-      InterfaceLanguage.UseEnglish = language.Value == "en";
+      language = Config.Bind("Interface", "Language", InterfaceLanguage.Portuguese, new ConfigDescription("StoreOrganizer interface language", new AcceptableValueList<string>(InterfaceLanguage.Portuguese, InterfaceLanguage.English)));
+      InterfaceLanguage.UseEnglish = language.Value == InterfaceLanguage.English;
       shortcut = Config.Bind("Interface", "Atalho", KeyboardShortcut.Empty, "Atalho opcional na loja. Nenhum por padrão.");
       labels = Config.Bind("Etiquetas", "Visiveis", true, "Mostrar etiquetas dos expositores vinculados.");
       labelSize = Config.Bind("Etiquetas", "Tamanho", 15, new ConfigDescription("Tamanho das etiquetas", new AcceptableValueRange<int>(10, 26)));
@@ -1365,8 +1365,8 @@ namespace StoreOrganizer {
       GUI.enabled = enabled;
       GUILayout.EndHorizontal();
       if (selectedLanguage != current) {
-        language.Value = selectedLanguage == 1 ? "en" : "pt-BR";
-        InterfaceLanguage.UseEnglish = language.Value == "en";
+        language.Value = selectedLanguage == 1 ? InterfaceLanguage.English : InterfaceLanguage.Portuguese;
+        InterfaceLanguage.UseEnglish = language.Value == InterfaceLanguage.English;
         Refresh();
         // The preview is rebuilt so its aisle and storage names use the new language.
         if (plan != null) plan = Simulate();
