@@ -358,8 +358,7 @@ namespace StoreOrganizer {
       // own settings even if drawing throws.
       var color = GUI.color; var background = GUI.backgroundColor; var content = GUI.contentColor; var depth = GUI.depth;
       try {
-        var visibleGuiColor = Color.white;
-        GUI.contentColor = visibleGuiColor; GUI.backgroundColor = visibleGuiColor; GUI.color = visibleGuiColor;
+        GUI.contentColor = Color.white; GUI.backgroundColor = Color.white; GUI.color = Color.white;
         GUI.depth = -100;
         // The window id is a fixed constant. It must not collide with other windows drawn in the
         // same frame.
@@ -1209,8 +1208,7 @@ namespace StoreOrganizer {
       // Nothing starts while a batch runs, while execution is locked, or while a slot designation
       // waits for the game.
       if (confirmed == null || pilotLocked || pilotRunning || designatingSlot) return;
-      PlayerNetwork ignored;
-      string blocked = TransferPilot.BlockReason(out ignored, true);
+      string blocked = TransferPilot.BlockReason(out _, true);
       if (blocked != null) {
         message = blocked;
         return;
@@ -1407,9 +1405,8 @@ namespace StoreOrganizer {
       if (labelStyle == null) labelStyle = new GUIStyle(GUI.skin.box) { alignment = TextAnchor.MiddleCenter };
       var color = GUI.color; var content = GUI.contentColor; var depth = GUI.depth;
       try {
-        var visibleGuiColor = Color.white;
-        GUI.contentColor = visibleGuiColor;
-        GUI.color = visibleGuiColor; GUI.depth = -90;
+        GUI.contentColor = Color.white;
+        GUI.color = Color.white; GUI.depth = -90;
         foreach (var fixture in snapshot.Fixtures) {
           if (!Live(fixture)) continue;
           bool mark = fixture.Id == highlight;
@@ -1426,8 +1423,7 @@ namespace StoreOrganizer {
           labelStyle.fontSize = labelSize.Value;
           // The colour index is clamped because a stored aisle colour may be out of range.
           labelStyle.normal.textColor = mark ? Color.yellow : Colors[Mathf.Clamp(area != null ? area.Color : 0, 0, Colors.Length - 1)];
-          string text = string.Format("#{0:00}  {1}", fixture.Number, string.IsNullOrEmpty(note?.Name) ? (area != null ? area.Name : InterfaceLanguage.T("Expositor", "Fixture")) : note.Name);
-          labelContent.text = text;
+          labelContent.text = string.Format("#{0:00}  {1}", fixture.Number, string.IsNullOrEmpty(note?.Name) ? (area != null ? area.Name : InterfaceLanguage.T("Expositor", "Fixture")) : note.Name);
           var size = labelStyle.CalcSize(labelContent) + new Vector2(12, 4);
           // Screen y grows upward and GUI y downward, so y is flipped. The box is centred just
           // above the point.
