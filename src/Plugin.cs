@@ -993,9 +993,9 @@ namespace StoreOrganizer {
           bool locked = note.LockedSlots.Contains(slot);
           if (GUILayout.Toggle(locked, InterfaceLanguage.T("Fixar slot", "Lock slot"), GUILayout.Width(90)) != locked) { if (locked) note.LockedSlots.Remove(slot); else note.LockedSlots.Add(slot); Changed(); }
           if (GUILayout.Button(InterfaceLanguage.T("Escolher produto", "Choose product"), GUILayout.Width(128))) {
-            bool open = pickerFixture == fixture.Id && pickerSlot == slot;
-            pickerFixture = open ? 0 : fixture.Id;
-            pickerSlot = open ? -1 : slot;
+            bool pickerOpen = pickerFixture == fixture.Id && pickerSlot == slot;
+            pickerFixture = pickerOpen ? 0 : fixture.Id;
+            pickerSlot = pickerOpen ? -1 : slot;
             pickerSearch = "";
           }
         }
