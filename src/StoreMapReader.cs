@@ -31,26 +31,26 @@ namespace StoreOrganizer {
 			foreach (Fixture fixture in inventory.Fixtures) {
 				Data_Container container = fixture.Container;
 				if (!container) continue;
-				Transform raw = container.transform;
+				Transform shelfTransform = container.transform;
 				Bounds local = Footprint(container);
-				Vector3 center = raw.TransformPoint(local.center);
-				Vector3 scale = raw.lossyScale;
-				Transform levels = raw.Find("ProductContainer");
+				Vector3 center = shelfTransform.TransformPoint(local.center);
+				Vector3 scale = shelfTransform.lossyScale;
+				Transform levels = shelfTransform.Find("ProductContainer");
 				// Stock holds id/count pairs, so 8 entries give 4 positions. Levels count as
 				// physical only when ProductContainer has a child for every position. Otherwise
 				// every position gets zero height and offset.
 				bool physical = levels && levels.childCount >= fixture.Stock.Length / 2;
 				ShelfPosition[] positions = new ShelfPosition[fixture.Stock.Length / 2];
 				for (int p = 0; p < positions.Length; p++) {
-					Vector3 local2 = physical ? raw.InverseTransformPoint(levels.GetChild(p).position) : Vector3.zero;
-					positions[p] = new ShelfPosition { Index = p, Height = local2.y, Horizontal = local2.x };
+					Vector3 levelPosition = physical ? shelfTransform.InverseTransformPoint(levels.GetChild(p).position) : Vector3.zero;
+					positions[p] = new ShelfPosition { Index = p, Height = levelPosition.y, Horizontal = levelPosition.x };
 				}
 				// The footprint is at least 0.35 by 0.30 so degenerate meshes still take space.
 				// Absolute scale keeps mirrored shelves positive.
 				snapshot.Shelves.Add(new MapShelf {
 					Id = fixture.Id,
 					Center = XZ(center),
-					Yaw = raw.eulerAngles.y,
+					Yaw = shelfTransform.eulerAngles.y,
 					Size = new Vector2(
 						Mathf.Max(0.35f, local.size.x * Mathf.Abs(scale.x)),
 						Mathf.Max(0.30f, local.size.z * Mathf.Abs(scale.z))),
@@ -69,8 +69,8 @@ namespace StoreOrganizer {
 			if (layout.entryDoorsParent)
 				foreach (Transform door in layout.entryDoorsParent)
 					if (door.gameObject.activeInHierarchy) snapshot.Entrances.Add(XZ(door.position));
-			SpaceAcquisition spring = layout.spaceAcquisitionComponent;
-			UpgradesManager upgrades = spring ? spring.uManagerComponent : null;
+			SpaceAcquisition acquisition = layout.spaceAcquisitionComponent;
+			UpgradesManager upgrades = acquisition ? acquisition.uManagerComponent : null;
 			if (!upgrades && GameData.Instance)
 				upgrades = GameData.Instance.GetComponent<UpgradesManager>();
 			if (!upgrades || upgrades.storeSpaceUpgrades == null || !layout.expansionsParentOBJ || layout.expansionsParentOBJ.transform.childCount == 0)
@@ -103,7 +103,7 @@ namespace StoreOrganizer {
 			return !float.IsNaN(value) && !float.IsInfinity(value);
 		}
 		static Bounds Footprint(Data_Container shelf) {
-			Transform raw = shelf.transform;
+			Transform shelfTransform = shelf.transform;
 			MeshRenderer[] renderers = shelf.mRenderersArray;
 			Bounds bounds = new Bounds(Vector3.zero, Vector3.zero);
 			bool found = false;
@@ -112,7 +112,7 @@ namespace StoreOrganizer {
 					if (!renderer) continue;
 					MeshFilter filter = renderer.GetComponent<MeshFilter>();
 					if (!filter || !filter.sharedMesh) continue;
-					Include(ref bounds, ref found, filter.sharedMesh.bounds, filter.transform, raw);
+					Include(ref bounds, ref found, filter.sharedMesh.bounds, filter.transform, shelfTransform);
 				}
 			}
 			if (found) return bounds;
@@ -193,14 +193,14 @@ namespace StoreOrganizer {
 			GameObject[] roots = new GameObject[] { npc.shelvesOBJ, npc.storageOBJ };
 			foreach (GameObject root in roots) {
 				if (!root) continue;
-				foreach (Transform raw in root.transform) {
-					Data_Container c = raw.GetComponent<Data_Container>();
-					if (!c || c.productInfoArray == null) continue;
+				foreach (Transform child in root.transform) {
+					Data_Container container = child.GetComponent<Data_Container>();
+					if (!container || container.productInfoArray == null) continue;
 					// Storage counts only class 69 containers; shelves count all others except 69
 					// and 99.
-					bool selling = root == npc.storageOBJ ? c.containerClass == 69 : (c.containerClass != 69 && c.containerClass != 99);
-					if (!selling) continue;
-					int[] data = c.productInfoArray;
+					bool counted = root == npc.storageOBJ ? container.containerClass == 69 : (container.containerClass != 69 && container.containerClass != 99);
+					if (!counted) continue;
+					int[] data = container.productInfoArray;
 					// Reads whole id/count pairs only, so a trailing odd entry and non-positive
 					// counts are ignored.
 					for (int offset = 0; offset + 1 < data.Length; offset += 2)
