@@ -7,12 +7,12 @@ using System.Text;
 namespace StoreOrganizer {
 internal static class Planner {
  public static Plan Create(IReadOnlyList<Slot> slots, IReadOnlyDictionary<int,Product> products) {
-  var s=slots.OrderBy(x=>x.Id,StringComparer.Ordinal).ToArray(); var plan=new Plan{Fingerprint=Fingerprint(s,products)};
+  var sorted=slots.OrderBy(x=>x.Id,StringComparer.Ordinal).ToArray(); var plan=new Plan{Fingerprint=Fingerprint(sorted,products)};
   // Duplicate IDs would make the `ToDictionary` calls below throw, so the plan stops before them.
   // Stock without a product is also rejected.
-  if (s.Any(x=>string.IsNullOrWhiteSpace(x.Id)||x.Quantity<0||x.Quantity>0&&x.ProductId<0)||s.Select(x=>x.Id).Distinct(StringComparer.Ordinal).Count()!=s.Length) { plan.Issues.Add(InterfaceLanguage.T("Inventário inválido ou IDs de slot duplicados. Atualize a leitura.","Invalid inventory or duplicate slot IDs. Refresh the inventory.")); return plan; }
-  var current=s.ToDictionary(x=>x.Id,x=>x.Quantity,StringComparer.Ordinal); var ids=s.ToDictionary(x=>x.Id,x=>x.ProductId,StringComparer.Ordinal); var bySlot=s.ToDictionary(slot=>slot.Id,StringComparer.Ordinal);
-  foreach (var target in s.Where(slot=>slot.MapQuantity>0)) {
+  if (sorted.Any(x=>string.IsNullOrWhiteSpace(x.Id)||x.Quantity<0||x.Quantity>0&&x.ProductId<0)||sorted.Select(x=>x.Id).Distinct(StringComparer.Ordinal).Count()!=sorted.Length) { plan.Issues.Add(InterfaceLanguage.T("Inventário inválido ou IDs de slot duplicados. Atualize a leitura.","Invalid inventory or duplicate slot IDs. Refresh the inventory.")); return plan; }
+  var current=sorted.ToDictionary(x=>x.Id,x=>x.Quantity,StringComparer.Ordinal); var ids=sorted.ToDictionary(x=>x.Id,x=>x.ProductId,StringComparer.Ordinal); var bySlot=sorted.ToDictionary(slot=>slot.Id,StringComparer.Ordinal);
+  foreach (var target in sorted.Where(slot=>slot.MapQuantity>0)) {
    Product product; Slot source;
    // Map requests run before everything else. The sum is widened to long so it cannot overflow.
    if(!products.TryGetValue(target.DesiredProduct,out product)||!product.Available||target.Locked||target.IsDepot||string.IsNullOrEmpty(target.MapSource)||!bySlot.TryGetValue(target.MapSource,out source)||ReferenceEquals(source,target)||source.Locked||source.IsDepot||ids[source.Id]!=product.Id||current[source.Id]<target.MapQuantity||!target.CanPlace(product,ids[target.Id],current[target.Id],false)||(long)current[target.Id]+target.MapQuantity>target.Capacity(product)) { plan.Issues.Add(InterfaceLanguage.T($"{target.Fixture} [{target.Index+1}] · pedido do mapa pendente: confira a origem, o estoque e o espaço no destino.", $"{target.Fixture} [{target.Index+1}] · pending map request: check the source, stock and destination capacity.")); continue; }
@@ -22,8 +22,8 @@ internal static class Planner {
   // Donors hold returned stock and are not drawn from again. Buffer slots are kept out of leftover
   // distribution.
   var usedForReturn=new HashSet<Slot>(); var usedForBuffer=new HashSet<Slot>(); var destinations=new Dictionary<(int Category,int Equipment),List<Slot>>();
-  foreach(var slot in s.Where(x=>x.InScope&&!x.IsDepot&&!x.Locked&&!x.MapOnly)) foreach(var category in slot.Categories.Distinct()){var key=(category,slot.Equipment);List<Slot> list; if(!destinations.TryGetValue(key,out list)) destinations.Add(key,list=new List<Slot>()); list.Add(slot);}
-  var remaining=s.Where(x=>x.InScope&&!x.Locked&&!x.MapOnly&&x.DesiredProduct>=0).ToList(); var errors=new Dictionary<Slot,string>(); int previousCount;
+  foreach(var slot in sorted.Where(x=>x.InScope&&!x.IsDepot&&!x.Locked&&!x.MapOnly)) foreach(var category in slot.Categories.Distinct()){var key=(category,slot.Equipment);List<Slot> list; if(!destinations.TryGetValue(key,out list)) destinations.Add(key,list=new List<Slot>()); list.Add(slot);}
+  var remaining=sorted.Where(x=>x.InScope&&!x.Locked&&!x.MapOnly&&x.DesiredProduct>=0).ToList(); var errors=new Dictionary<Slot,string>(); int previousCount;
   // A target blocked in one pass may succeed after later targets free stock or slots. The loop
   // stops as soon as a pass removes nothing, so it cannot spin.
   do {
@@ -34,27 +34,27 @@ internal static class Planner {
     if(ids[target.Id]==wanted&&current[target.Id]>0) {remaining.Remove(target);continue;}
     // Moves are planned on copies and committed only on success, so a failed attempt leaves
     // `current` and `ids` untouched.
-    var batch=new List<Move>(); var q=new Dictionary<string,int>(current,StringComparer.Ordinal); var i=new Dictionary<string,int>(ids,StringComparer.Ordinal);
-    if(q[target.Id]>0) {
+    var batch=new List<Move>(); var trialQuantities=new Dictionary<string,int>(current,StringComparer.Ordinal); var trialIds=new Dictionary<string,int>(ids,StringComparer.Ordinal);
+    if(trialQuantities[target.Id]>0) {
      Product previous;Slot donor;
-     if(!products.TryGetValue(i[target.Id],out previous)||!previous.Available||!TrySwap(s,target,desired,previous,q,i,batch,out donor)) {errors[target]=InterfaceLanguage.T($"{target.Fixture} [{target.Index+1}] · troca pendente: confira a capacidade dos slots de apoio e o espaço em caixas do mesmo produto no depósito.", $"{target.Fixture} [{target.Index+1}] · swap pending: check temporary slot capacity and space in storage boxes for this product.");continue;}
-     usedForReturn.Add(donor);foreach(var move in batch.Where(x=>x.Purpose==MovePurpose.SwapBuffer))usedForBuffer.Add(move.To);current=q;ids=i;plan.Moves.AddRange(batch);remaining.Remove(target);
+     if(!products.TryGetValue(trialIds[target.Id],out previous)||!previous.Available||!TrySwap(sorted,target,desired,previous,trialQuantities,trialIds,batch,out donor)) {errors[target]=InterfaceLanguage.T($"{target.Fixture} [{target.Index+1}] · troca pendente: confira a capacidade dos slots de apoio e o espaço em caixas do mesmo produto no depósito.", $"{target.Fixture} [{target.Index+1}] · swap pending: check temporary slot capacity and space in storage boxes for this product.");continue;}
+     usedForReturn.Add(donor);foreach(var move in batch.Where(x=>x.Purpose==MovePurpose.SwapBuffer))usedForBuffer.Add(move.To);current=trialQuantities;ids=trialIds;plan.Moves.AddRange(batch);remaining.Remove(target);
      continue;
     }
     int required=target.Capacity(desired);
     // Slots that cannot hold the desired product are drained first, then the largest holdings.
     // Slots that want the same product are never taken from.
-    foreach(var src in s.Where(x=>x.InScope&&!x.IsDepot&&!ReferenceEquals(x,target)&&!x.Locked&&!usedForReturn.Contains(x)&&x.DesiredProduct!=wanted&&i[x.Id]==wanted&&q[x.Id]>0).OrderBy(x=>x.Accepts(desired)).ThenByDescending(x=>q[x.Id]).ThenBy(x=>x.Id,StringComparer.Ordinal)) {
+    foreach(var src in sorted.Where(x=>x.InScope&&!x.IsDepot&&!ReferenceEquals(x,target)&&!x.Locked&&!usedForReturn.Contains(x)&&x.DesiredProduct!=wanted&&trialIds[x.Id]==wanted&&trialQuantities[x.Id]>0).OrderBy(x=>x.Accepts(desired)).ThenByDescending(x=>trialQuantities[x.Id]).ThenBy(x=>x.Id,StringComparer.Ordinal)) {
      // An amount of 0 means the target is full.
-     int amount=Math.Min(q[src.Id],required-q[target.Id]);if(amount==0)break;AddMove(src,target,desired,amount,q,i,batch);
+     int amount=Math.Min(trialQuantities[src.Id],required-trialQuantities[target.Id]);if(amount==0)break;AddMove(src,target,desired,amount,trialQuantities,trialIds,batch);
     }
-    if(q[target.Id]==0){errors[target]=InterfaceLanguage.T($"{target.Fixture} [{target.Index+1}] · {desired.Name} sem estoque disponível no escopo. Troca pendente.", $"{target.Fixture} [{target.Index+1}] · {desired.Name} is out of stock in this scope. Swap pending.");continue;}
-    current=q;ids=i;plan.Moves.AddRange(batch);remaining.Remove(target);
+    if(trialQuantities[target.Id]==0){errors[target]=InterfaceLanguage.T($"{target.Fixture} [{target.Index+1}] · {desired.Name} sem estoque disponível no escopo. Troca pendente.", $"{target.Fixture} [{target.Index+1}] · {desired.Name} is out of stock in this scope. Swap pending.");continue;}
+    current=trialQuantities;ids=trialIds;plan.Moves.AddRange(batch);remaining.Remove(target);
    }
   } while(remaining.Count>0&&remaining.Count<previousCount);
   // Every target still left has an error, because each path that keeps a target records one.
   foreach(var target in remaining) plan.Issues.Add(errors[target]);
-  foreach(var source in s.Where(x=>x.InScope&&!x.IsDepot&&!x.Locked&&!usedForReturn.Contains(x)&&x.DesiredProduct<0&&current[x.Id]>0)) { Product p;if(!products.TryGetValue(ids[source.Id],out p)||!p.Available||p.Category<0){plan.Issues.Add(source.Id+InterfaceLanguage.T(" · produto sem categoria, desconhecido ou bloqueado.", " · product uncategorized, unknown or locked."));continue;}
+  foreach(var source in sorted.Where(x=>x.InScope&&!x.IsDepot&&!x.Locked&&!usedForReturn.Contains(x)&&x.DesiredProduct<0&&current[x.Id]>0)) { Product p;if(!products.TryGetValue(ids[source.Id],out p)||!p.Available||p.Category<0){plan.Issues.Add(source.Id+InterfaceLanguage.T(" · produto sem categoria, desconhecido ou bloqueado.", " · product uncategorized, unknown or locked."));continue;}
    if(!source.Accepts(p)) {int remainder=Distribute(source,p,(destinations.TryGetValue((p.Category,p.Equipment),out var d)?d:(IEnumerable<Slot>)Array.Empty<Slot>()).Where(slot=>!usedForBuffer.Contains(slot)),current,ids,plan.Moves);if(remainder>0)plan.Issues.Add(InterfaceLanguage.T($"{source.Id} · {remainder} un. de {p.Name} permanecem na origem por falta de destino.", $"{source.Id} · {remainder} units of {p.Name} remain at the source because there is no destination."));}
   }
   return plan;
