@@ -19,7 +19,7 @@ namespace StoreOrganizer
         /// and is unique and ascending.
         /// </summary>
         internal static int[] AssignedCategories(IReadOnlyCollection<int> local, IEnumerable<int> aisle) =>
-            (local != null && local.Count > 0 ? (IEnumerable<int>)local : aisle ?? Enumerable.Empty<int>())
+            (local != null && local.Count > 0 ? local : aisle ?? Enumerable.Empty<int>())
                 .Where(id => id >= 0).Distinct().OrderBy(id => id).ToArray();
 
         /// <summary>

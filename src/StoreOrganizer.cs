@@ -235,7 +235,7 @@ namespace StoreOrganizer
                     Equipment = data.productContainerClass,
                     Price = listing.productPlayerPricing != null
                         && position < listing.productPlayerPricing.Length
-                        ? new float?(listing.productPlayerPricing[position]) : null,
+                        ? listing.productPlayerPricing[position] : null,
                     Available = available.Contains(position),
                     Stackable = data.isStackable,
                     X = data.colliderSize.x,
@@ -607,12 +607,11 @@ namespace StoreOrganizer
                 .OrderByDescending(p => File.GetLastWriteTimeUtc(
                     File.Exists(p) ? p : p + ".bak"))) {
                 string file = Path.GetFileName(candidate);
-                Guid id;
                 // The pattern also matches temp files and foreign names. Only a name ending in
                 // .xml with a 32-digit "N" GUID after the prefix is kept.
                 if (!file.EndsWith(".xml", StringComparison.OrdinalIgnoreCase)
                     || !Guid.TryParseExact(Path.GetFileNameWithoutExtension(file)
-                        .Substring("rascunho-".Length), "N", out id)) continue;
+                        .Substring("rascunho-".Length), "N", out _)) continue;
                 yield return new NotesFile(candidate);
             }
         }
