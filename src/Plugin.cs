@@ -611,7 +611,7 @@ namespace StoreOrganizer {
         // the product.
         var eligible = note == null && notes.Fixtures.Any(candidate => !candidate.Archived && candidate.Locator == fixture.Locator) ? new int[0] : Enumerable.Range(0, fixture.Stock.Length / 2).Where(i => fixture.Stock[i * 2 + 1] == 0).Where(i => { var slot = MakeSlot(fixture, i); return !slot.Locked && !mapRequests.ContainsKey(slot.Id) && slot.MatchesCategory(product) && slot.Capacity(product) > 0; }).ToArray();
         return (fixture, note, eligible);
-      }).Where(entry => entry.Item3.Length > 0).ToArray();
+      }).Where(entry => entry.eligible.Length > 0).ToArray();
       if (targets.Length == 0) { GUILayout.Label(InterfaceLanguage.T("Nenhum expositor compatível com a categoria possui posição vazia.", "No fixture in a compatible category has an empty slot."), mapProductLabel); return; }
       GUILayout.Label(InterfaceLanguage.T("Expositor e posição", "Fixture and slot"));
       foreach (var target in targets) {
